@@ -1041,10 +1041,12 @@ namespace SSD_Benchmark_WPF
 
             #region Upload image
             // Copies the screen region under the window in screen coordinates, so anything
-            // overlapping the window appears in the image.
-            var sizeG = new System.Drawing.Size((int)this.ActualWidth, (int)this.ActualHeight);
-            var locationP = new System.Drawing.Point((int)this.Left, (int)this.Top);
-            using (Bitmap bmp = new Bitmap((int)this.ActualWidth, (int)this.ActualHeight))
+            // overlapping the window appears in the image. WPF sizes and positions are in
+            // device-independent units, so they are scaled to pixels by the display's DPI.
+            var dpi = VisualTreeHelper.GetDpi(this);
+            var sizeG = new System.Drawing.Size((int)(this.ActualWidth * dpi.DpiScaleX), (int)(this.ActualHeight * dpi.DpiScaleY));
+            var locationP = new System.Drawing.Point((int)(this.Left * dpi.DpiScaleX), (int)(this.Top * dpi.DpiScaleY));
+            using (Bitmap bmp = new Bitmap(sizeG.Width, sizeG.Height))
                 using (Graphics g = Graphics.FromImage(bmp))
                 {
                     g.CopyFromScreen(locationP, new System.Drawing.Point(0, 0), sizeG);
