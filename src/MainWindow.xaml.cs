@@ -363,6 +363,11 @@ namespace SSD_Benchmark_WPF
             label_progress.Content = "0%";
             #endregion
 
+            // Set on the UI thread before the worker starts, so that a quick second click cannot
+            // start the busy worker again. While true, the start button acts as cancel and the
+            // upload, exit and drive refresh actions are refused.
+            bDoBenchmark = true;
+
             // The worker owns the benchmark from here. The button stays live so that a second
             // click calls CancelAsync.
             benchmark_worker.RunWorkerAsync();
@@ -376,10 +381,6 @@ namespace SSD_Benchmark_WPF
 
         private void benchmark_worker_DoWork(object sender, DoWorkEventArgs e)
         {
-            // Set on the worker thread. While true, the start button acts as cancel and the
-            // upload, exit and drive refresh actions are refused.
-            bDoBenchmark = true;
-
             #region Benchmark size
 
             long filesize_1_long = FILE_SIZE;
