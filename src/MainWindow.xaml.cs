@@ -521,7 +521,7 @@ namespace SSD_Benchmark_WPF
                     // warm-up pass just covered.
                     fs.Seek(0, SeekOrigin.Begin);
 
-                    Dispatcher.Invoke(new Action(() => { UpdateProgessLabel(); }));
+                    Dispatcher.Invoke(new Action(() => { UpdateProgressLabel(); }));
                     Dispatcher.Invoke(new Action(() =>
                     {
                         label_read_speed_seq_value.Content = "performing test...";
@@ -550,7 +550,7 @@ namespace SSD_Benchmark_WPF
 
                         fs.Seek(0, SeekOrigin.Begin);
 
-                        Dispatcher.Invoke(new Action(() => { UpdateProgessLabel(); }));
+                        Dispatcher.Invoke(new Action(() => { UpdateProgressLabel(); }));
 
                         // Each unit is one MiB, so testedFiles * 1048576 / 1000 bytes per
                         // millisecond equals decimal MB/s. For example, 1000 MiB in 2000 ms gives
@@ -649,7 +649,7 @@ namespace SSD_Benchmark_WPF
                     // the warm-up pass.
                     fs.Seek(0, SeekOrigin.Begin);
 
-                    Dispatcher.Invoke(new Action(() => { UpdateProgessLabel(); }));
+                    Dispatcher.Invoke(new Action(() => { UpdateProgressLabel(); }));
                     Dispatcher.Invoke(new Action(() =>
                     {
                         label_read_speed_4k_value.Content = "performing test...";
@@ -678,7 +678,7 @@ namespace SSD_Benchmark_WPF
 
                         fs.Seek(0, SeekOrigin.Begin);
 
-                        Dispatcher.Invoke(new Action(() => { UpdateProgessLabel(); }));
+                        Dispatcher.Invoke(new Action(() => { UpdateProgressLabel(); }));
 
                         // 4.096 is 4096 bytes / 1000, so blocks * 4.096 / ms gives decimal MB/s.
                         // For example, 160 blocks in 20 ms gives 32.768 MB/s.
@@ -757,7 +757,7 @@ namespace SSD_Benchmark_WPF
 
                     fs.Seek(0, SeekOrigin.Begin);
 
-                    Dispatcher.Invoke(new Action(() => { UpdateProgessLabel(); }));
+                    Dispatcher.Invoke(new Action(() => { UpdateProgressLabel(); }));
                     Dispatcher.Invoke(new Action(() =>
                     {
                         label_write_speed_seq_value.Content = "performing test...";
@@ -784,7 +784,7 @@ namespace SSD_Benchmark_WPF
                         sw.Stop();
                         fs.Seek(0, SeekOrigin.Begin);
 
-                        Dispatcher.Invoke(new Action(() => { UpdateProgessLabel(); }));
+                        Dispatcher.Invoke(new Action(() => { UpdateProgressLabel(); }));
                         tempSpeed1 = (((double)testedFiles) * (1024.0 * 1024.0 / 1000.0)) / (double)(sw.Elapsed.TotalMilliseconds);
                         if (tempSpeed1 > tempSpeed2)
                             tempSpeed2 = tempSpeed1;
@@ -866,7 +866,7 @@ namespace SSD_Benchmark_WPF
 
                     fs.Seek(0, SeekOrigin.Begin);
 
-                    Dispatcher.Invoke(new Action(() => { UpdateProgessLabel(); }));
+                    Dispatcher.Invoke(new Action(() => { UpdateProgressLabel(); }));
                     Dispatcher.Invoke(new Action(() =>
                     {
                         label_write_speed_4k_value.Content = "performing test...";
@@ -895,7 +895,7 @@ namespace SSD_Benchmark_WPF
 
                         fs.Seek(0, SeekOrigin.Begin);
 
-                        Dispatcher.Invoke(new Action(() => { UpdateProgessLabel(); }));
+                        Dispatcher.Invoke(new Action(() => { UpdateProgressLabel(); }));
 
                         tempSpeed1 = (((double)testedFiles) * (4.096)) / (double)(sw.Elapsed.TotalMilliseconds);
                         if (tempSpeed1 > tempSpeed2)
@@ -974,7 +974,7 @@ namespace SSD_Benchmark_WPF
             bDoBenchmark = false;
         }
 
-        private void UpdateProgessLabel()
+        private void UpdateProgressLabel()
         {
             // BenchmarkTotalBytes is set at the start of DoWork before any call here, so the
             // divisor is non-zero while a run is active. The result is clamped because the counted
