@@ -434,8 +434,8 @@ namespace SSD_Benchmark_WPF
                     }));
 
                     byte[] aux_buffer = new byte[BUFFER_SIZE];
-                    int target_filesize = 1000;
-                    for (int i = 0; i < target_filesize; i++)
+                    int target_blocks = 1000;
+                    for (int i = 0; i < target_blocks; i++)
                     {
                         // Cancellation is polled once per MiB written, so a cancel takes effect
                         // within one buffer.
@@ -486,8 +486,8 @@ namespace SSD_Benchmark_WPF
             #region Read Sequential speed
             
             var sw = new Stopwatch();
-            double tempSpeed1 = 0, tempSpeed2 = 0;
-            int testedFiles = 0;
+            double passSpeed = 0, maxSpeed = 0;
+            int testedBlocks = 0;
             bool bError = false;
             try
             {
@@ -495,7 +495,7 @@ namespace SSD_Benchmark_WPF
                 try
                 {
                     byte[] aux_buffer = new byte[BUFFER_SIZE];
-                    int target_filesize = 1000;
+                    int target_blocks = 1000;
 
                     Dispatcher.Invoke(new Action(() =>
                     {
@@ -504,7 +504,7 @@ namespace SSD_Benchmark_WPF
 
                     // This warm-up pass is not timed. Only the passes in the loop below feed the
                     // reported speed.
-                    for (int i = 0; i < target_filesize; i++)
+                    for (int i = 0; i < target_blocks; i++)
                     {
                         if (benchmark_worker.CancellationPending)
                         {
@@ -530,10 +530,10 @@ namespace SSD_Benchmark_WPF
                     // One timed pass normally, five when the intensive mode is set.
                     for (int i = 0; i < (BenchmarkData.Intensive ? INTENSIVE_MULTIPLE : 1); i++)
                     {
-                        testedFiles = 0;
+                        testedBlocks = 0;
 
                         sw.Restart();
-                        for (int j = 0; j < target_filesize; j++)
+                        for (int j = 0; j < target_blocks; j++)
                         {
                             if (benchmark_worker.CancellationPending)
                             {
@@ -544,7 +544,7 @@ namespace SSD_Benchmark_WPF
 
                             fs.Read(aux_buffer, 0, BUFFER_SIZE);
                             BenchmarkData.BenchmarkActualBytes += BUFFER_SIZE;
-                            testedFiles += 1;
+                            testedBlocks += 1;
                         }
                         sw.Stop();
 
@@ -552,16 +552,16 @@ namespace SSD_Benchmark_WPF
 
                         Dispatcher.Invoke(new Action(() => { UpdateProgressLabel(); }));
 
-                        // Each unit is one MiB, so testedFiles * 1048576 / 1000 bytes per
+                        // Each unit is one MiB, so testedBlocks * 1048576 / 1000 bytes per
                         // millisecond equals decimal MB/s. For example, 1000 MiB in 2000 ms gives
                         // 1000 * 1048.576 / 2000 = 524.288 MB/s.
-                        tempSpeed1 = (((double)testedFiles) * (1024.0 * 1024.0 / 1000.0)) / (double)(sw.Elapsed.TotalMilliseconds);
+                        passSpeed = (((double)testedBlocks) * (1024.0 * 1024.0 / 1000.0)) / (double)(sw.Elapsed.TotalMilliseconds);
 
                         // The reported figure is the best of all passes, not the average. The
                         // intensive mode therefore repeats the pass INTENSIVE_MULTIPLE times and
                         // keeps the maximum.
-                        if (tempSpeed1 > tempSpeed2)
-                            tempSpeed2 = tempSpeed1;
+                        if (passSpeed > maxSpeed)
+                            maxSpeed = passSpeed;
                     }
                 }
                 catch
@@ -588,13 +588,13 @@ namespace SSD_Benchmark_WPF
                 return false;
             }
 
-            tempSpeed2 = Math.Round(tempSpeed2, 2);
+            maxSpeed = Math.Round(maxSpeed, 2);
             // Converts bytes to bits: 500 MB/s is shown as 4000 Mb/s.
-            double tempSpeed2_mbps = tempSpeed2 * 8.0;
-            string temp_str_MB = string.Format("{0} MB/s", tempSpeed2);
-            string temp_str_Mb = string.Format("({0} Mb/s)", tempSpeed2_mbps);
+            double maxSpeed_mbps = maxSpeed * 8.0;
+            string temp_str_MB = string.Format("{0} MB/s", maxSpeed);
+            string temp_str_Mb = string.Format("({0} Mb/s)", maxSpeed_mbps);
             this.Dispatcher.Invoke(new Action(() => { label_read_speed_seq_value.Content = temp_str_MB; label_read_speed_seq_mbps_value.Content = temp_str_Mb; }));
-            BenchmarkData.Read_MaxSpeed_Seq = tempSpeed2;
+            BenchmarkData.Read_MaxSpeed_Seq = maxSpeed;
 
             this.Dispatcher.Invoke(new Action(() => { UpdateReadProgressBar(); }));
 
@@ -607,8 +607,8 @@ namespace SSD_Benchmark_WPF
         {
             #region Read 4K speed
             var sw = new Stopwatch();
-            double tempSpeed1 = 0, tempSpeed2 = 0;
-            int testedFiles = 0;
+            double passSpeed = 0, maxSpeed = 0;
+            int testedBlocks = 0;
             bool bError = false;
             try
             {
@@ -616,12 +616,12 @@ namespace SSD_Benchmark_WPF
                 try
                 {
                     byte[] aux_buffer = new byte[4096];
-                    int target_filesize = 160;
+                    int target_blocks = 160;
                     // 1048576000 / 160 = 6553600 bytes are skipped after each 4096-byte block, so
                     // blocks land 6557696 bytes apart. The last one starts at 159 * 6557696 =
                     // 1042673664 and still ends inside the 1000 MiB file. Both numbers are
                     // multiples of 4096, which keeps every unbuffered access aligned.
-                    long target_offset = FILE_SIZE / target_filesize;
+                    long target_offset = FILE_SIZE / target_blocks;
 
                     Dispatcher.Invoke(new Action(() =>
                     {
@@ -629,7 +629,7 @@ namespace SSD_Benchmark_WPF
                         progressbar_read.IsIndeterminate = false;
                     }));
 
-                    for (int i = 0; i < target_filesize; i++)
+                    for (int i = 0; i < target_blocks; i++)
                     {
                         if (benchmark_worker.CancellationPending)
                         {
@@ -657,10 +657,10 @@ namespace SSD_Benchmark_WPF
                     }));
                     for (int i = 0; i < (BenchmarkData.Intensive ? INTENSIVE_MULTIPLE : 1); i++)
                     {
-                        testedFiles = 0;
+                        testedBlocks = 0;
 
                         sw.Restart();
-                        for (int j = 0; j < target_filesize; j++)
+                        for (int j = 0; j < target_blocks; j++)
                         {
                             if (benchmark_worker.CancellationPending)
                             {
@@ -672,7 +672,7 @@ namespace SSD_Benchmark_WPF
                             fs.Read(aux_buffer, 0, 4096);
                             BenchmarkData.BenchmarkActualBytes += 4096;
                             fs.Seek(target_offset, SeekOrigin.Current);
-                            testedFiles += 1;
+                            testedBlocks += 1;
                         }
                         sw.Stop();
 
@@ -682,9 +682,9 @@ namespace SSD_Benchmark_WPF
 
                         // 4.096 is 4096 bytes / 1000, so blocks * 4.096 / ms gives decimal MB/s.
                         // For example, 160 blocks in 20 ms gives 32.768 MB/s.
-                        tempSpeed1 = (((double)testedFiles) * (4.096)) / (double)(sw.Elapsed.TotalMilliseconds);
-                        if (tempSpeed1 > tempSpeed2)
-                            tempSpeed2 = tempSpeed1;
+                        passSpeed = (((double)testedBlocks) * (4.096)) / (double)(sw.Elapsed.TotalMilliseconds);
+                        if (passSpeed > maxSpeed)
+                            maxSpeed = passSpeed;
                     }
                 }
                 catch
@@ -711,10 +711,10 @@ namespace SSD_Benchmark_WPF
                 return false;
             }
 
-            tempSpeed2 = Math.Round(tempSpeed2, 2);
-            string temp_str_MB = string.Format("{0} MB/s", tempSpeed2);
+            maxSpeed = Math.Round(maxSpeed, 2);
+            string temp_str_MB = string.Format("{0} MB/s", maxSpeed);
             this.Dispatcher.Invoke(new Action(() => { label_read_speed_4k_value.Content = temp_str_MB; }));
-            BenchmarkData.Read_MaxSpeed_4k = tempSpeed2;
+            BenchmarkData.Read_MaxSpeed_4k = maxSpeed;
 
             this.Dispatcher.Invoke(new Action(() => { UpdateReadProgressBar(); }));
 
@@ -726,8 +726,8 @@ namespace SSD_Benchmark_WPF
         {
             #region Write Sequential speed
             var sw = new Stopwatch();
-            double tempSpeed1 = 0, tempSpeed2 = 0;
-            int testedFiles = 0;
+            double passSpeed = 0, maxSpeed = 0;
+            int testedBlocks = 0;
             bool bError = false;
             try
             {
@@ -738,11 +738,11 @@ namespace SSD_Benchmark_WPF
                 try
                 {
                     byte[] aux_buffer = new byte[BUFFER_SIZE];
-                    int target_filesize = 1000;
+                    int target_blocks = 1000;
 
                     Dispatcher.Invoke(new Action(() => { label_write_speed_seq_value.Content = "preparing test..."; }));
 
-                    for (int i = 0; i < target_filesize; i++)
+                    for (int i = 0; i < target_blocks; i++)
                     {
                         if (benchmark_worker.CancellationPending)
                         {
@@ -765,10 +765,10 @@ namespace SSD_Benchmark_WPF
                     }));
                     for (int i = 0; i < (BenchmarkData.Intensive ? INTENSIVE_MULTIPLE : 1); i++)
                     {
-                        testedFiles = 0;
+                        testedBlocks = 0;
 
                         sw.Restart();
-                        for (int j = 0; j < target_filesize; j++)
+                        for (int j = 0; j < target_blocks; j++)
                         {
                             if (benchmark_worker.CancellationPending)
                             {
@@ -779,15 +779,15 @@ namespace SSD_Benchmark_WPF
 
                             fs.Write(aux_buffer, 0, BUFFER_SIZE);
                             BenchmarkData.BenchmarkActualBytes += BUFFER_SIZE;
-                            testedFiles += 1;
+                            testedBlocks += 1;
                         }
                         sw.Stop();
                         fs.Seek(0, SeekOrigin.Begin);
 
                         Dispatcher.Invoke(new Action(() => { UpdateProgressLabel(); }));
-                        tempSpeed1 = (((double)testedFiles) * (1024.0 * 1024.0 / 1000.0)) / (double)(sw.Elapsed.TotalMilliseconds);
-                        if (tempSpeed1 > tempSpeed2)
-                            tempSpeed2 = tempSpeed1;
+                        passSpeed = (((double)testedBlocks) * (1024.0 * 1024.0 / 1000.0)) / (double)(sw.Elapsed.TotalMilliseconds);
+                        if (passSpeed > maxSpeed)
+                            maxSpeed = passSpeed;
                     }
                 }
                 catch
@@ -814,12 +814,12 @@ namespace SSD_Benchmark_WPF
                 return false;
             }
 
-            tempSpeed2 = Math.Round(tempSpeed2, 2);
-            double tempSpeed2_mbps = tempSpeed2 * 8.0;
-            string temp_str_MB = string.Format("{0} MB/s", tempSpeed2);
-            string temp_str_Mb = string.Format("({0} Mb/s)", tempSpeed2_mbps);
+            maxSpeed = Math.Round(maxSpeed, 2);
+            double maxSpeed_mbps = maxSpeed * 8.0;
+            string temp_str_MB = string.Format("{0} MB/s", maxSpeed);
+            string temp_str_Mb = string.Format("({0} Mb/s)", maxSpeed_mbps);
             this.Dispatcher.Invoke(new Action(() => { label_write_speed_seq_value.Content = temp_str_MB; label_write_speed_seq_mbps_value.Content = temp_str_Mb; }));
-            BenchmarkData.Write_MaxSpeed_Seq = tempSpeed2;
+            BenchmarkData.Write_MaxSpeed_Seq = maxSpeed;
             return true;
 
             #endregion
@@ -829,8 +829,8 @@ namespace SSD_Benchmark_WPF
         {
             #region Write 4K speed
             var sw = new Stopwatch();
-            double tempSpeed1 = 0, tempSpeed2 = 0;
-            int testedFiles = 0;
+            double passSpeed = 0, maxSpeed = 0;
+            int testedBlocks = 0;
             bool bError = false;
 
             try
@@ -841,8 +841,8 @@ namespace SSD_Benchmark_WPF
                 try
                 {
                     byte[] aux_buffer = new byte[4096];
-                    int target_filesize = 160;
-                    long target_offset = FILE_SIZE / target_filesize;
+                    int target_blocks = 160;
+                    long target_offset = FILE_SIZE / target_blocks;
 
                     Dispatcher.Invoke(new Action(() =>
                     {
@@ -850,7 +850,7 @@ namespace SSD_Benchmark_WPF
                         progressbar_write.IsIndeterminate = false;
                     }));
 
-                    for (int i = 0; i < target_filesize; i++)
+                    for (int i = 0; i < target_blocks; i++)
                     {
                         if (benchmark_worker.CancellationPending)
                         {
@@ -874,10 +874,10 @@ namespace SSD_Benchmark_WPF
                     }));
                     for (int i = 0; i < (BenchmarkData.Intensive ? INTENSIVE_MULTIPLE : 1); i++)
                     {
-                        testedFiles = 0;
+                        testedBlocks = 0;
 
                         sw.Restart();
-                        for (int j = 0; j < target_filesize; j++)
+                        for (int j = 0; j < target_blocks; j++)
                         {
                             if (benchmark_worker.CancellationPending)
                             {
@@ -889,7 +889,7 @@ namespace SSD_Benchmark_WPF
                             fs.Write(aux_buffer, 0, 4096);
                             BenchmarkData.BenchmarkActualBytes += 4096;
                             fs.Seek(target_offset, SeekOrigin.Current);
-                            testedFiles += 1;
+                            testedBlocks += 1;
                         }
                         sw.Stop();
 
@@ -897,9 +897,9 @@ namespace SSD_Benchmark_WPF
 
                         Dispatcher.Invoke(new Action(() => { UpdateProgressLabel(); }));
 
-                        tempSpeed1 = (((double)testedFiles) * (4.096)) / (double)(sw.Elapsed.TotalMilliseconds);
-                        if (tempSpeed1 > tempSpeed2)
-                            tempSpeed2 = tempSpeed1;
+                        passSpeed = (((double)testedBlocks) * (4.096)) / (double)(sw.Elapsed.TotalMilliseconds);
+                        if (passSpeed > maxSpeed)
+                            maxSpeed = passSpeed;
                     }
                 }
                 catch
@@ -926,10 +926,10 @@ namespace SSD_Benchmark_WPF
                 return false;
             }
 
-            tempSpeed2 = Math.Round(tempSpeed2, 2);
-            string temp_str_MB = string.Format("{0} MB/s", tempSpeed2);
+            maxSpeed = Math.Round(maxSpeed, 2);
+            string temp_str_MB = string.Format("{0} MB/s", maxSpeed);
             this.Dispatcher.Invoke(new Action(() => { label_write_speed_4k_value.Content = temp_str_MB; }));
-            BenchmarkData.Write_MaxSpeed_4k = tempSpeed2;
+            BenchmarkData.Write_MaxSpeed_4k = maxSpeed;
 
             this.Dispatcher.Invoke(new Action(() => { UpdateWriteProgressBar(); }));
 
