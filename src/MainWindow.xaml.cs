@@ -183,7 +183,7 @@ namespace SSD_Benchmark_WPF
             // The speed shown is taken from the first memory module only. Speed can be null, in
             // which case only the size is shown.
             ManagementObject mo = new ManagementObjectSearcher("SELECT * FROM Win32_PhysicalMemory").Get().Cast<ManagementObject>().First();
-            int totalMemoryMB = (int)((totalMemoryBytes / 1048576));
+            int totalMemoryMB = (int)(totalMemoryBytes / 1048576);
             if (mo["Speed"] != null)
                 label = string.Format("{0} MB ({1} Mhz)", totalMemoryMB, mo["Speed"]);
             else
@@ -555,7 +555,7 @@ namespace SSD_Benchmark_WPF
                         // Each unit is one MiB, so testedBlocks * 1048576 / 1000 bytes per
                         // millisecond equals decimal MB/s. For example, 1000 MiB in 2000 ms gives
                         // 1000 * 1048.576 / 2000 = 524.288 MB/s.
-                        passSpeed = (((double)testedBlocks) * (1024.0 * 1024.0 / 1000.0)) / (double)(sw.Elapsed.TotalMilliseconds);
+                        passSpeed = testedBlocks * (1024.0 * 1024.0 / 1000.0) / sw.Elapsed.TotalMilliseconds;
 
                         // The reported figure is the best of all passes, not the average. The
                         // intensive mode therefore repeats the pass INTENSIVE_MULTIPLE times and
@@ -682,7 +682,7 @@ namespace SSD_Benchmark_WPF
 
                         // 4.096 is 4096 bytes / 1000, so blocks * 4.096 / ms gives decimal MB/s.
                         // For example, 160 blocks in 20 ms gives 32.768 MB/s.
-                        passSpeed = (((double)testedBlocks) * (4.096)) / (double)(sw.Elapsed.TotalMilliseconds);
+                        passSpeed = testedBlocks * 4.096 / sw.Elapsed.TotalMilliseconds;
                         if (passSpeed > maxSpeed)
                             maxSpeed = passSpeed;
                     }
@@ -785,7 +785,7 @@ namespace SSD_Benchmark_WPF
                         fs.Seek(0, SeekOrigin.Begin);
 
                         Dispatcher.Invoke(new Action(() => { UpdateProgressLabel(); }));
-                        passSpeed = (((double)testedBlocks) * (1024.0 * 1024.0 / 1000.0)) / (double)(sw.Elapsed.TotalMilliseconds);
+                        passSpeed = testedBlocks * (1024.0 * 1024.0 / 1000.0) / sw.Elapsed.TotalMilliseconds;
                         if (passSpeed > maxSpeed)
                             maxSpeed = passSpeed;
                     }
@@ -897,7 +897,7 @@ namespace SSD_Benchmark_WPF
 
                         Dispatcher.Invoke(new Action(() => { UpdateProgressLabel(); }));
 
-                        passSpeed = (((double)testedBlocks) * (4.096)) / (double)(sw.Elapsed.TotalMilliseconds);
+                        passSpeed = testedBlocks * 4.096 / sw.Elapsed.TotalMilliseconds;
                         if (passSpeed > maxSpeed)
                             maxSpeed = passSpeed;
                     }
