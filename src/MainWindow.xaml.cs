@@ -227,8 +227,7 @@ namespace SSD_Benchmark_WPF
                         {
                             foreach (ManagementObject disk in diskSearcher.Get())
                             {
-                                string diskModel = (string)disk["Model"];
-                                return diskModel;
+                                return (string)disk["Model"];
                             }
                         }
                     }
@@ -305,8 +304,8 @@ namespace SSD_Benchmark_WPF
                 return;
             }
 
-            string driveletter = ((ComboBoxItem)comboBox_drive.SelectedItem).driveLetter;
-            string driveBase = driveletter + "\\";
+            string driveLetter = ((ComboBoxItem)comboBox_drive.SelectedItem).driveLetter;
+            string driveBase = driveLetter + "\\";
             BenchmarkData.Drive_Letter = driveBase;
             BenchmarkData.Test_File = driveBase + "SSD_Benchmark.bin";
 
@@ -346,8 +345,7 @@ namespace SSD_Benchmark_WPF
             label_benchmark_size.Content = string.Format("(test size: {0} MB)", checkbox_intensive.IsChecked == true ? size * INTENSIVE_MULTIPLE : size);
             #endregion
 
-            string driveModel = GetModelFromDrive(driveletter);
-            BenchmarkData.Drive_Model = driveModel;
+            BenchmarkData.Drive_Model = GetModelFromDrive(driveLetter);
 
             comboBox_drive.IsEnabled = false;
             checkbox_intensive.IsEnabled = false;
@@ -383,14 +381,13 @@ namespace SSD_Benchmark_WPF
         {
             #region Benchmark size
 
-            long filesize_1_long = FILE_SIZE;
             // 160 blocks of 4096 bytes, which matches the block count and size used by the two 4K
             // phases.
             long filesize_4k_long = 160L * 4096L;
             if (BenchmarkData.Intensive)
-                BenchmarkData.BenchmarkTotalBytes = filesize_1_long + 2 * (1 + INTENSIVE_MULTIPLE) * (filesize_1_long + filesize_4k_long);
+                BenchmarkData.BenchmarkTotalBytes = FILE_SIZE + 2 * (1 + INTENSIVE_MULTIPLE) * (FILE_SIZE + filesize_4k_long);
             else
-                BenchmarkData.BenchmarkTotalBytes = filesize_1_long + 4 * (filesize_1_long + filesize_4k_long);
+                BenchmarkData.BenchmarkTotalBytes = FILE_SIZE + 4 * (FILE_SIZE + filesize_4k_long);
 
             #endregion
 
@@ -990,27 +987,25 @@ namespace SSD_Benchmark_WPF
             progressbar_write.IsIndeterminate = false;
             // The bar treats 600 MB/s as full scale. For example, 300 MB/s fills 50 and anything
             // above 600 is held at 100. Only the sequential figure drives the bar.
-            int n = Convert.ToInt32(BenchmarkData.Write_MaxSpeed_Seq);
-            int lastIndex = 600;
-            if (n > lastIndex)
+            int fullScaleSpeed = 600;
+            if (Convert.ToInt32(BenchmarkData.Write_MaxSpeed_Seq) > fullScaleSpeed)
             {
                 progressbar_write.Value = 100;
                 return;
             }
-            progressbar_write.Value = Convert.ToInt32((BenchmarkData.Write_MaxSpeed_Seq * 100) / lastIndex);
+            progressbar_write.Value = Convert.ToInt32((BenchmarkData.Write_MaxSpeed_Seq * 100) / fullScaleSpeed);
         }
 
         private void UpdateReadProgressBar()
         {
             progressbar_read.IsIndeterminate = false;
-            int n = Convert.ToInt32(BenchmarkData.Read_MaxSpeed_Seq);
-            int lastIndex = 600;
-            if (n > lastIndex)
+            int fullScaleSpeed = 600;
+            if (Convert.ToInt32(BenchmarkData.Read_MaxSpeed_Seq) > fullScaleSpeed)
             {
                 progressbar_read.Value = 100;
                 return;
             }
-            progressbar_read.Value = Convert.ToInt32((BenchmarkData.Read_MaxSpeed_Seq * 100) / lastIndex);
+            progressbar_read.Value = Convert.ToInt32((BenchmarkData.Read_MaxSpeed_Seq * 100) / fullScaleSpeed);
         }
         #endregion
 
@@ -1045,12 +1040,12 @@ namespace SSD_Benchmark_WPF
             // overlapping the window appears in the image. WPF sizes and positions are in
             // device-independent units, so they are scaled to pixels by the display's DPI.
             var dpi = VisualTreeHelper.GetDpi(this);
-            var sizeG = new System.Drawing.Size((int)(this.ActualWidth * dpi.DpiScaleX), (int)(this.ActualHeight * dpi.DpiScaleY));
-            var locationP = new System.Drawing.Point((int)(this.Left * dpi.DpiScaleX), (int)(this.Top * dpi.DpiScaleY));
-            using (Bitmap bmp = new Bitmap(sizeG.Width, sizeG.Height))
+            var captureSize = new System.Drawing.Size((int)(this.ActualWidth * dpi.DpiScaleX), (int)(this.ActualHeight * dpi.DpiScaleY));
+            var captureLocation = new System.Drawing.Point((int)(this.Left * dpi.DpiScaleX), (int)(this.Top * dpi.DpiScaleY));
+            using (Bitmap bmp = new Bitmap(captureSize.Width, captureSize.Height))
                 using (Graphics g = Graphics.FromImage(bmp))
                 {
-                    g.CopyFromScreen(locationP, new System.Drawing.Point(0, 0), sizeG);
+                    g.CopyFromScreen(captureLocation, new System.Drawing.Point(0, 0), captureSize);
                     // ImageConverter serialises the bitmap as encoded image bytes, which are sent
                     // base64-encoded in the "image" form field.
                     byte[] imageBytes = ImageToByte(bmp);
@@ -1086,9 +1081,8 @@ namespace SSD_Benchmark_WPF
                 // Pulls the "link" value out of the JSON response text and turns the escaped "\/"
                 // back into "/" so that the URL can be opened.
                 Regex r = new Regex("link\":\"(.*?)\"");
-                var ma_res = r.Match(responsebody);
-                string ma2_res = ma_res.ToString().Replace("link\":\"", "").Replace("\"", "").Replace("\\/", "/");
-                return ma2_res;
+                var match = r.Match(responsebody);
+                return match.ToString().Replace("link\":\"", "").Replace("\"", "").Replace("\\/", "/");
             }
             catch
             {
@@ -1136,8 +1130,7 @@ namespace SSD_Benchmark_WPF
                 string driveLetter = ((ComboBoxItem)comboBox_drive.SelectedItem).driveLetter;
                 // WMI is queried on every selection change, which fills in the model shown beside
                 // the list.
-                string driveModel = GetModelFromDrive(driveLetter);
-                label_drive_model_value.Content = driveModel;
+                label_drive_model_value.Content = GetModelFromDrive(driveLetter);
             }
         }
 
